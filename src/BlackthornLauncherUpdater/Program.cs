@@ -1,0 +1,109 @@
+using BlackthornLauncherUpdater;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+class Program
+{
+    struct AppState
+    {
+        public string[] args;
+    }
+
+    static void Main(string[] args)
+    {
+        AppState l = new();
+        l.args = args;
+        WriteDebug("---", ref l);
+        WriteDebug(DateTime.UtcNow.ToString(), ref l);
+
+        UpdateFiles(ref l);
+
+        // Exit the application
+        Environment.Exit(0);
+    }
+
+    static void UpdateFiles(ref AppState l)
+    {
+        // Wait until the main launcher exits or its detached
+        while (IsMainLauncherRunning())
+        {
+            Console.WriteLine("BlackthornLauncher.exe is still running. Checking again in 200ms...");
+            Thread.Sleep(200);
+        }
+
+        // Define the update directory path and current directory
+        string directory = Directory.GetCurrentDirectory();
+        string cdir = AppContext.BaseDirectory;
+        Console.WriteLine("currentDir: " + cdir);
+
+        string updateDirectory = Path.Combine(cdir, "update");
+
+        Console.WriteLine("directory: " + cdir);
+
+        if (l.args.Length > 0)
+        {
+            directory = directory + "\\" + l.args[0];
+            Console.WriteLine("added");
+        }
+
+        // Check if "update" directory exists
+        if (!Directory.Exists(updateDirectory))
+        {
+            Console.WriteLine("Update 22:12 directory does not exist. we are in " + directory);
+            return;
+        }
+
+        // Move files from "update" to the current directory
+        foreach (var file in Directory.GetFiles(updateDirectory, "*", SearchOption.AllDirectories))
+        {
+            string relativePath = Path.GetFileName(file);
+            string destinationPath = Path.Combine(directory, relativePath);
+
+            // Overwrite the existing file
+            if (File.Exists(destinationPath))
+            {
+                File.Delete(destinationPath); // Delete the existing file to ensure overwrite
+            }
+
+            Console.WriteLine("from " + file + " to " + destinationPath);
+            File.Move(file, destinationPath); // Move the file
+        }
+
+        // Delete the "update" directory after the move is complete
+        Directory.Delete(updateDirectory, true);
+
+        Console.WriteLine("Files moved and update directory cleared.");
+    }
+
+    static void WriteDebug(string txt, ref AppState l)
+    {
+        string cdir = AppContext.BaseDirectory;
+
+
+        if (l.args.Length > 0)
+        {
+            cdir = cdir + "\\" + l.args[0];
+
+            Console.WriteLine("added " + cdir);
+        }
+
+        string d = "debug_log.txt";
+
+        string path = Path.Combine(cdir, d);
+
+        Console.WriteLine("WriteDebug to: " + path);
+
+        File.AppendAllText(path, "\n" + txt);
+    }
+
+    internal static bool IsMainLauncherRunning()
+    {
+        // Check if any process named same as Launcher is running
+        var processes = Process.GetProcessesByName("BlackthornLauncher");
+        return processes.Any();
+    }
+}
