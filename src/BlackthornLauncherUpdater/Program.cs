@@ -46,7 +46,7 @@ class Program
 
         if (l.args.Length > 0)
         {
-            directory = directory + "\\" + l.args[0];
+            directory = Path.Combine(directory, l.args[0]);
             Console.WriteLine("added");
         }
 
@@ -86,7 +86,7 @@ class Program
 
         if (l.args.Length > 0)
         {
-            cdir = cdir + "\\" + l.args[0];
+            cdir = Path.Combine(cdir, l.args[0]);
 
             Console.WriteLine("added " + cdir);
         }
