@@ -12,7 +12,7 @@ namespace BlackthornLauncherUpdater
         // Method to fetch launcher info and process the update
         public static async Task<bool> UpdateLauncher()
         {
-            string _launcherUri = "https://launcher.example/api/launcher";
+            string _launcherUri = Environment.GetEnvironmentVariable("LAUNCHER_URI") ?? "https://launcher.example/api/launcher";
 
             try
             {

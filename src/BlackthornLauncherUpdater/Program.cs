@@ -54,6 +54,7 @@ class Program
         if (!Directory.Exists(updateDirectory))
         {
             Console.WriteLine("Update 22:12 directory does not exist. we are in " + directory);
+            LauncherHelper.UpdateLauncher().Wait();
             return;
         }
 
