@@ -48,8 +48,10 @@ public class UpdaterTests
         Assert.Equal("new a", File.ReadAllText(Path.Combine(work, "a.txt")));
     }
 
-    [Fact]
-    public void InstallsLauncherFromServerWhenNoUpdateIsStaged()
+    [Theory]
+    [InlineData("api/launcher", "Launcher update completed successfully.")]
+    [InlineData("api/missing", "Error fetching launcher info: NotFound")]
+    public void InstallsLauncherFromServerWhenNoUpdateIsStaged(string path, string expected)
     {
         string install = NewFolder(), work = NewFolder(), served = NewFolder();
         Directory.CreateDirectory(Path.Combine(served, "data"));
@@ -58,30 +60,17 @@ public class UpdaterTests
         File.WriteAllText(Path.Combine(served, "BlackthornLauncherUpdater.exe"), "updater");
         using Process server = StartServer(served, out string prefix);
 
-        var (code, output) = RunUpdater(install, work, prefix + "api/launcher");
+        var (code, output) = RunUpdater(install, work, prefix + path);
         server.Kill();
 
+        bool installed = path == "api/launcher";
+        string launcher = Path.Combine(work, "BlackthornLauncher.exe"), pak = Path.Combine(work, "data", "game.pak");
         Assert.Equal(0, code);
-        Assert.Contains("Launcher update completed successfully.", output);
-        Assert.Equal("launcher", File.ReadAllText(Path.Combine(work, "BlackthornLauncher.exe")));
-        Assert.Equal("pak", File.ReadAllText(Path.Combine(work, "data", "game.pak")));
+        Assert.Contains(expected, output);
+        Assert.Equal(installed, File.Exists(launcher) && File.ReadAllText(launcher) == "launcher");
+        Assert.Equal(installed, File.Exists(pak) && File.ReadAllText(pak) == "pak");
         Assert.False(File.Exists(Path.Combine(work, "BlackthornLauncherUpdater.exe")));
         Assert.False(File.Exists(Path.Combine(work, "downloaded.zip")));
-    }
-
-    [Fact]
-    public void ReportsServerErrorAndExtractsNothing()
-    {
-        string install = NewFolder(), work = NewFolder(), served = NewFolder();
-        File.WriteAllText(Path.Combine(served, "BlackthornLauncher.exe"), "launcher");
-        using Process server = StartServer(served, out string prefix);
-
-        var (code, output) = RunUpdater(install, work, prefix + "api/missing");
-        server.Kill();
-
-        Assert.Equal(0, code);
-        Assert.Contains("Error fetching launcher info: NotFound", output);
-        Assert.False(File.Exists(Path.Combine(work, "BlackthornLauncher.exe")));
     }
 
     // Runs the built updater as its users do: from a fresh install folder, in the given working folder.
