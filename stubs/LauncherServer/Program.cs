@@ -26,12 +26,10 @@ while (true)
     byte[] body;
     if (path == root + "api/launcher")
     {
-        context.Response.ContentType = "application/json";
         body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { version, url = prefix + "launcher.zip", notes = "Launcher version " + version }));
     }
     else if (path == root + "launcher.zip")
     {
-        context.Response.ContentType = "application/zip";
         using MemoryStream zip = new MemoryStream();
         ZipFile.CreateFromDirectory(folder, zip);
         body = zip.ToArray();
@@ -41,7 +39,6 @@ while (true)
         context.Response.StatusCode = 404;
         body = Array.Empty<byte>();
     }
-    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url} {context.Response.StatusCode}");
     context.Response.OutputStream.Write(body);
     context.Response.Close();
 }
