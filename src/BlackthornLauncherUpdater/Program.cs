@@ -61,8 +61,9 @@ class Program
         // Move files from "update" to the current directory
         foreach (var file in Directory.GetFiles(updateDirectory, "*", SearchOption.AllDirectories))
         {
-            string relativePath = Path.GetFileName(file);
+            string relativePath = Path.GetRelativePath(updateDirectory, file);
             string destinationPath = Path.Combine(directory, relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
 
             // Overwrite the existing file
             if (File.Exists(destinationPath))

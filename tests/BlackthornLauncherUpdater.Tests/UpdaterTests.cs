@@ -18,7 +18,7 @@ public class UpdaterTests
         Directory.CreateDirectory(Path.Combine(install, folder));
         Directory.CreateDirectory(target);
         File.WriteAllText(Path.Combine(install, "update", "a.txt"), "new a");
-        File.WriteAllText(Path.Combine(install, "update", "sub", "b.txt"), "new b");
+        File.WriteAllText(Path.Combine(install, "update", "sub", "a.txt"), "new sub a");
         File.WriteAllText(Path.Combine(target, "a.txt"), "old a");
 
         var (code, output) = RunUpdater(install, work, null, folder == "" ? [] : [folder]);
@@ -26,7 +26,7 @@ public class UpdaterTests
         Assert.Equal(0, code);
         Assert.Contains("Files moved and update directory cleared.", output);
         Assert.Equal("new a", File.ReadAllText(Path.Combine(target, "a.txt")));
-        Assert.Equal("new b", File.ReadAllText(Path.Combine(target, "b.txt")));
+        Assert.Equal("new sub a", File.ReadAllText(Path.Combine(target, "sub", "a.txt")));
         Assert.False(Directory.Exists(Path.Combine(install, "update")));
         Assert.True(File.Exists(Path.Combine(install, folder, "debug_log.txt")));
     }
