@@ -33,6 +33,9 @@ namespace BlackthornLauncherUpdater
 
             // Extract the ZIP file contents, excluding BlackthornLauncherUpdater.exe
             Console.WriteLine($"Extracting zip file to '{extractPath}' (excluding BlackthornLauncherUpdater.exe)");
+            string extractRoot = Path.GetFullPath(Path.Combine(extractPath, "."));
+            if (!Path.EndsInDirectorySeparator(extractRoot))
+                extractRoot += Path.DirectorySeparatorChar;
             using (ZipArchive archive = ZipFile.OpenRead(zipFilePath))
             {
                 foreach (ZipArchiveEntry entry in archive.Entries)
@@ -44,8 +47,12 @@ namespace BlackthornLauncherUpdater
                         continue;
                     }
 
-                    string destinationPath = Path.Combine(extractPath, entry.FullName);
+                    string destinationPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
                     string?destinationDir = Path.GetDirectoryName(destinationPath);
+
+                    // Keep every entry inside the extraction folder
+                    if (!destinationPath.StartsWith(extractRoot, StringComparison.Ordinal))
+                        throw new IOException($"Zip entry '{entry.FullName}' would be extracted outside '{extractPath}'.");
 
                     // Ensure the destination directory exists
                     if (!string.IsNullOrEmpty(destinationDir))
