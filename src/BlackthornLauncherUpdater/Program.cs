@@ -15,18 +15,18 @@ class Program
 
     static void Main(string[] args)
     {
-        AppState l = new();
-        l.args = args;
-        WriteDebug("---", ref l);
-        WriteDebug(DateTime.UtcNow.ToString(), ref l);
+        AppState state = new();
+        state.args = args;
+        WriteDebug("---", ref state);
+        WriteDebug(DateTime.UtcNow.ToString(), ref state);
 
-        UpdateFiles(ref l);
+        UpdateFiles(ref state);
 
         // Exit the application
         Environment.Exit(0);
     }
 
-    static void UpdateFiles(ref AppState l)
+    static void UpdateFiles(ref AppState state)
     {
         // Wait until the main launcher exits or its detached
         while (IsMainLauncherRunning())
@@ -44,9 +44,9 @@ class Program
 
         Console.WriteLine("directory: " + cdir);
 
-        if (l.args.Length > 0)
+        if (state.args.Length > 0)
         {
-            directory = Path.Combine(directory, l.args[0]);
+            directory = Path.Combine(directory, state.args[0]);
             Console.WriteLine("added");
         }
 
@@ -81,14 +81,14 @@ class Program
         Console.WriteLine("Files moved and update directory cleared.");
     }
 
-    static void WriteDebug(string txt, ref AppState l)
+    static void WriteDebug(string txt, ref AppState state)
     {
         string cdir = AppContext.BaseDirectory;
 
 
-        if (l.args.Length > 0)
+        if (state.args.Length > 0)
         {
-            cdir = Path.Combine(cdir, l.args[0]);
+            cdir = Path.Combine(cdir, state.args[0]);
 
             Console.WriteLine("added " + cdir);
         }
