@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
 class Program
@@ -93,9 +92,7 @@ class Program
             Console.WriteLine("added " + cdir);
         }
 
-        string d = "debug_log.txt";
-
-        string path = Path.Combine(cdir, d);
+        string path = Path.Combine(cdir, "debug_log.txt");
 
         Console.WriteLine("WriteDebug to: " + path);
 
