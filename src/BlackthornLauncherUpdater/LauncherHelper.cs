@@ -12,7 +12,7 @@ namespace BlackthornLauncherUpdater
         // Method to fetch launcher info and process the update
         public static async Task<bool> UpdateLauncher()
         {
-            string _launcherUri = Environment.GetEnvironmentVariable("LAUNCHER_URI") ?? "https://launcher.example/api/launcher";
+            string launcherUri = Environment.GetEnvironmentVariable("LAUNCHER_URI") ?? "https://launcher.example/api/launcher";
 
             try
             {
@@ -20,10 +20,10 @@ namespace BlackthornLauncherUpdater
                 WriteDebug("Fetching manifest");
                 using (HttpClient client = new HttpClient())
                 {
-                    Console.WriteLine($"Fetching launcher info from '{_launcherUri}'");
-                    WriteDebug("Fetching manifest " + _launcherUri);
+                    Console.WriteLine($"Fetching launcher info from '{launcherUri}'");
+                    WriteDebug("Fetching manifest " + launcherUri);
 
-                    HttpResponseMessage response = await client.GetAsync(_launcherUri);
+                    HttpResponseMessage response = await client.GetAsync(launcherUri);
                     if (!response.IsSuccessStatusCode)
                     {
                         Console.WriteLine($"Error fetching launcher info: {response.StatusCode}");
