@@ -48,7 +48,7 @@ namespace BlackthornLauncherUpdater
                     }
 
                     string destinationPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
-                    string?destinationDir = Path.GetDirectoryName(destinationPath);
+                    string? destinationDir = Path.GetDirectoryName(destinationPath);
 
                     // Keep every entry inside the extraction folder
                     if (!destinationPath.StartsWith(extractRoot, StringComparison.Ordinal))
